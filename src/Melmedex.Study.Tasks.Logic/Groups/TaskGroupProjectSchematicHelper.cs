@@ -284,7 +284,7 @@ namespace Melmedex.Study.Tasks.Logic.Groups
             
             foreach (Task task in taskGroup)
             {
-                if (TaskProjectSchematicQueryLogic.GetComponentStateForTask(task.Container).State == ProjectSchematic.State.Interrupted)
+                if (TaskProjectSchematicHelper.GetComponentStateForTask(task.Container).State == ProjectSchematic.State.Interrupted)
                 {
                     interruptedTaskReferences.Add(task.GetDataReference());
                 }

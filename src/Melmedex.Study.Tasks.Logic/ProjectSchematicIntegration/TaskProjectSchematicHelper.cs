@@ -6,6 +6,7 @@ using Melmedex.Core.Commands;
 using Melmedex.Core.Data;
 using Melmedex.Core.DataModel;
 using Melmedex.Core.DataModel.DataObjects;
+using Melmedex.Core.DataModel.ProjectSystem;
 using Melmedex.Core.Locale;
 using Melmedex.Core.Messaging.Commands;
 using Melmedex.Core.Messaging.MessageStorage;
@@ -185,7 +186,7 @@ namespace Melmedex.Study.Tasks.Logic.ProjectSchematicIntegration
             ClearMessagesBySourceCommand.InvokeAndWait(containerToUpdate.ContainerReference, ClearMessagesOption.IncludingProblems);
 
             ClearMessagesBySourceCommand.InvokeAndWait(
-                AimDependencyResolver.Resolver.Resolve<ProjectSchematicQueryAdapter>().GetComponentsForContainer(
+                Melmedex.Study.IoC.AimDependencyResolver.Resolver.Resolve<ProjectSchematicQueryAdapter>().GetComponentsForContainer(
                     rootObject.Container.ContainerReference).First(), ClearMessagesOption.IncludingProblems);
 
             using (CurrentContext.AsWriteContext.ContainerWriteLock(rootObject.Database.Container.ContainerReference))
@@ -1100,7 +1101,7 @@ namespace Melmedex.Study.Tasks.Logic.ProjectSchematicIntegration
                 if (retrievedData != null)
                 {
                     //retrievedData will be a TaskOutput object if the upstream provider is a task, and we should add all of its outputs to the TaskScope
-                    if (TaskContainerHelper.IsTaskContainerType(inputConnection.UpstreamProviderDataContainer.Type))
+                    if (TaskComponentCreationHelper.IsTaskContainerType(inputConnection.UpstreamProviderDataContainer.Type))
                         using (ContainerLockHelper.TakeReadLockIfNecessary(retrievedData.Container))
                         {
                             upstreamTaskOutput = retrievedData.Bind<TaskOutput>();
