@@ -248,7 +248,7 @@ namespace Melmedex.Core.Messaging.MessageStorage
 
         internal static void Clear(object source, ClearMessagesOption option)
         {
-            if (Messages.TryGetValue(source ?? GlobalSource, out var messages))
+            foreach (var messages in Messages.Where(entry => source == null || Equals(entry.Key, source)).Select(entry => entry.Value))
             {
                 messages.RemoveAll(message => option == ClearMessagesOption.IncludingProblems || !message.IsProblem);
             }
@@ -264,7 +264,7 @@ namespace Melmedex.Core.Messaging.Commands
     public static class ClearMessagesBySourceCommand
     {
         /// <summary>
-        /// Clears the messages of the source (the global ones for null).
+        /// Clears the messages of the source (those of every source for null).
         /// </summary>
         public static void InvokeAndWait(object source, ClearMessagesOption option)
         {

@@ -49,12 +49,15 @@ namespace Melmedex.Study.Tasks.Logic.Tests
                 SchematicContainer.Current.GetComponentsForContainer(AnchorOf(up).Container.ContainerReference).Single()
             };
             sources.Append(null).ToList().ForEach(source => MessageStore.Add(source, "old"));
+            MessageStore.Add(down.ContainerReference, "other task", isProblem: true);
 
             Features.Current.SetFeatureState("ASim.SaveMessagesDuringTaskUpdate", saveMessages);
             try
             {
                 Update(up);
                 Assert.Equal(saveMessages, MessageStore.GetMessages(null).Contains("old"));
+                Assert.Equal(saveMessages, MessageStore.GetMessages(down.ContainerReference).Contains("other task"));
+                Assert.All(sources, source => Assert.Empty(MessageStore.GetMessages(source)));
             }
             finally
             {
@@ -62,7 +65,6 @@ namespace Melmedex.Study.Tasks.Logic.Tests
                 ClearMessagesBySourceCommand.InvokeAndWait(null, ClearMessagesOption.IncludingProblems);
             }
 
-            Assert.All(sources, source => Assert.Empty(MessageStore.GetMessages(source)));
             Assert.True(commandRan);
             SetState(down, UpToDate);
             Update(down);
