@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using Melmedex.Core.DataModel;
 using Melmedex.Core.DataModel.DataObjects;
 using Melmedex.ReportUtility.Interop;
-using Melmedex.Study.Common.Pattern;
 using Melmedex.Study.Core.Commands;
 using Melmedex.Study.Core.Contracts.DynamicCommands;
 using Melmedex.Study.Core.Objects;
-using Melmedex.Study.Tasks.ProjectSchematicIntegration;
 using Melmedex.Study.Tasks.ProjectSchematicIntegration.DataTransfer.Input;
 
 namespace Melmedex.Study.Tasks
@@ -85,56 +81,5 @@ namespace Melmedex.Study.Tasks
         /// <summary>The methods that put the task's outputs into its TaskOutput after an update.</summary>
         public IEnumerable<Action<TaskOutput, UserObject>> AddOutputObjectsMethods { get; set; } =
             new List<Action<TaskOutput, UserObject>>();
-    }
-
-    /// <summary>
-    /// An input that a task takes.
-    /// </summary>
-    public class TaskRequiredInput
-    {
-        /// <summary>What the input is.</summary>
-        public RequiredInputDescriptor RequiredInput { get; set; }
-
-        /// <summary>The feature that gates the input, if any.</summary>
-        public string Feature { get; set; }
-    }
-
-    /// <summary>
-    /// Describes an input.
-    /// </summary>
-    public class RequiredInputDescriptor
-    {
-        /// <summary>The type of the data taken.</summary>
-        public string Type { get; set; }
-    }
-
-    /// <summary>
-    /// The registered task metadata.
-    /// </summary>
-    public class TaskRepository : Repository<TaskRepository, TaskMetadata>
-    {
-        /// <summary>The metadata of the task type, null when none is registered.</summary>
-        public static TaskMetadata GetTaskMetadata(string taskIdentifier)
-        {
-            return Instance.Items.FirstOrDefault(metadata => metadata.TaskMetadataIdentifier == taskIdentifier);
-        }
-
-        /// <summary>The metadata of the referenced task.</summary>
-        public static TaskMetadata GetTaskMetadata(DataReference taskReference)
-        {
-            return GetTaskMetadata(taskReference.Bind<Task>());
-        }
-
-        /// <summary>The metadata of the task.</summary>
-        public static TaskMetadata GetTaskMetadata(Task task)
-        {
-            return GetTaskMetadata(task.TaskType);
-        }
-
-        /// <summary>The metadata of the container's task.</summary>
-        public static TaskMetadata GetTaskMetadata(DataObjectContainer taskContainer)
-        {
-            return GetTaskMetadata(TaskContainerHelper.GetTaskForContainer(taskContainer));
-        }
     }
 }

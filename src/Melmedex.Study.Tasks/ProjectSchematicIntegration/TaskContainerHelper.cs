@@ -2,9 +2,6 @@ using System.Linq;
 using Melmedex.Core.Commands;
 using Melmedex.Core.DataModel.DataObjects;
 using Melmedex.Core.DataModel.ProjectSystem;
-using Melmedex.ProjectSchematic;
-using Melmedex.ProjectSchematic.Queries;
-using Melmedex.Study.Core.State;
 
 namespace Melmedex.Study.Tasks.ProjectSchematicIntegration
 {
@@ -36,48 +33,6 @@ namespace Melmedex.Study.Tasks.ProjectSchematicIntegration
         {
             task = container.GetDataObjectsByType<Task>().FirstOrDefault();
             return task != null;
-        }
-    }
-
-    /// <summary>
-    /// The container of a task component.
-    /// </summary>
-    public class TaskDataContainer : DataObjectContainer
-    {
-        /// <summary>
-        /// Creates a container of the given type.
-        /// </summary>
-        public TaskDataContainer(string containerType)
-            : base(containerType)
-        {
-        }
-    }
-
-    /// <summary>
-    /// Turns a task's anchor states into its component state.
-    /// </summary>
-    public static class TaskStateToComponentStateMapper
-    {
-        /// <summary>
-        /// Invalid or not supported: attention required; data needed or stale: update required;
-        /// partially up to date and up to date as they are.
-        /// </summary>
-        public static ComponentState MapState(ValidationState validationState, GeneratedDataState generatedDataState)
-        {
-            if (validationState != ValidationState.Valid)
-            {
-                return new ComponentState(State.AttentionRequired);
-            }
-
-            switch (generatedDataState)
-            {
-                case GeneratedDataState.UpToDate:
-                    return new ComponentState(State.UpToDate);
-                case GeneratedDataState.PartiallyUpToDate:
-                    return new ComponentState(State.PartiallyUpToDate);
-                default:
-                    return new ComponentState(State.UpdateRequired);
-            }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melmedex.Core.DataModel;
-using Melmedex.Core.DataModel.DataObjects;
 using Melmedex.Study.Core.Objects;
 
 namespace Melmedex.Study.Tasks.ProjectSchematicIntegration.DataTransfer.Input
@@ -77,46 +76,6 @@ namespace Melmedex.Study.Tasks.ProjectSchematicIntegration.DataTransfer.Input
             }
 
             return combined;
-        }
-    }
-
-    /// <summary>
-    /// An upstream output that a task no longer receives.
-    /// </summary>
-    public class UpstreamOutputInformation
-    {
-        /// <summary>
-        /// Describes the removed output.
-        /// </summary>
-        public UpstreamOutputInformation(DataReference upstreamOutput)
-        {
-            UpstreamOutput = upstreamOutput;
-        }
-
-        /// <summary>The removed output.</summary>
-        public DataReference UpstreamOutput { get; }
-    }
-
-    /// <summary>
-    /// Keeps what a task container's connections lost.
-    /// </summary>
-    public class TaskContainerConnections : DataObject
-    {
-        private readonly List<UpstreamOutputInformation> _removedUpstreamOutputInformation = new List<UpstreamOutputInformation>();
-
-        /// <summary>The upstream outputs removed since the last refresh.</summary>
-        public IEnumerable<UpstreamOutputInformation> RemovedUpstreamOutputInformation => _removedUpstreamOutputInformation.ToList();
-
-        /// <summary>Notes an upstream output that was removed.</summary>
-        public void AddRemovedUpstreamOutputInformation(UpstreamOutputInformation removed)
-        {
-            _removedUpstreamOutputInformation.Add(removed);
-        }
-
-        /// <summary>Forgets the removed upstream outputs.</summary>
-        public void ClearRemovedUpstreamNonTaskUpstreamOutputInformation()
-        {
-            _removedUpstreamOutputInformation.Clear();
         }
     }
 }

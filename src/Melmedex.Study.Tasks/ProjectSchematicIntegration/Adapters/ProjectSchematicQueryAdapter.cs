@@ -10,13 +10,6 @@ using Melmedex.Study.Tasks.Logic.ProjectSchematicIntegration;
 namespace Melmedex.Study.Tasks.ProjectSchematicIntegration.Adapters
 {
     /// <summary>
-    /// Commands of the project schematic, handed on to the operations on tasks.
-    /// </summary>
-    public class ProjectSchematicCommandAdapter
-    {
-    }
-
-    /// <summary>
     /// Queries of the project schematic.
     /// </summary>
     public class ProjectSchematicQueryAdapter
