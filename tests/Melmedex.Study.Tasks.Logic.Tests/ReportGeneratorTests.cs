@@ -56,6 +56,19 @@ namespace Melmedex.Study.Tasks.Logic.Tests
             Assert.Single(ReportCacheClient.Instance.GetReportForTask("DP0", otherMesh.Name));
         }
 
+        [Fact]
+        public void TasksUpstreamOfALaterGroupMemberComeBeforeTheGroup()
+        {
+            var upstream = _study.CreateTask("Import");
+            TestStudy.AnchorOf(upstream).DisplayText = "Upstream";
+            TestStudy.Connect(upstream, _mesh);
+            TestStudy.Group("Meshing", _import, _mesh);
+
+            var process = (ReportSection)Assert.Single(_generator.GetTaskLevelReport().GetRootSection().Children);
+
+            Assert.Equal(new[] { "Upstream", "Import", "Mesh" }, Titles(process));
+        }
+
         [Theory]
         [InlineData(GeneratedDataState.UpToDate, 2)]
         [InlineData(GeneratedDataState.Stale, 3)]

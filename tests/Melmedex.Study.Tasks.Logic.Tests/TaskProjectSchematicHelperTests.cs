@@ -169,6 +169,7 @@ namespace Melmedex.Study.Tasks.Logic.Tests
             Assert.False(Connectable(definition, solution));
             Assert.True(Connectable(definition, solution, false));
 
+            Group("Model", mesh);
             Metadata("Geometry").Feature = Feature;
             Metadata("Mesh").Feature = Feature;
             try

@@ -1267,7 +1267,7 @@ namespace Melmedex.Study.Tasks.Logic.ProjectSchematicIntegration
         {
             var upstreamTaskMetadata = TaskRepository.GetTaskMetadata(upstreamTaskIdentifier);
             
-            if (string.IsNullOrEmpty(upstreamTaskMetadata.Output))
+            if (string.IsNullOrEmpty(upstreamTaskMetadata?.Output))
                 return true;
 
             var taskGroupMetadata = TaskGroupRepository.Instance.GetTaskGroupMetadata(downstreamTaskGroup.TaskGroupType);

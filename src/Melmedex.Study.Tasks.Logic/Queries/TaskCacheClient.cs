@@ -13,16 +13,22 @@ namespace Melmedex.Study.Tasks.Logic.Queries
         /// <summary>The cache.</summary>
         public static TaskCacheClient Instance { get; } = new TaskCacheClient();
 
-        /// <summary>Keeps the task under its anchor.</summary>
+        /// <summary>Keeps the task under its anchor; a task without an anchor is not kept.</summary>
         public void AddToCache(DataReference anchor, Task task)
         {
-            _tasksByAnchor[anchor] = task;
+            if (anchor != null)
+            {
+                _tasksByAnchor[anchor] = task;
+            }
         }
 
         /// <summary>Forgets the task of the anchor.</summary>
         public void RemoveFromCache(DataReference anchor)
         {
-            _tasksByAnchor.Remove(anchor);
+            if (anchor != null)
+            {
+                _tasksByAnchor.Remove(anchor);
+            }
         }
 
         /// <summary>The task kept under the anchor, or null.</summary>

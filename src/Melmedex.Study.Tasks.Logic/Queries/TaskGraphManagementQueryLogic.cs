@@ -12,7 +12,8 @@ namespace Melmedex.Study.Tasks.Logic.Queries
     public static class TaskGraphManagementQueryLogic
     {
         /// <summary>
-        /// The leaf and all tasks upstream of it, upstream first; a grouped task is given once, as its group.
+        /// The leaf and all tasks upstream of it, upstream first; a grouped task is given once, as its group,
+        /// after all that is upstream of any of the group's tasks.
         /// </summary>
         public static IEnumerable<DataReference> GetFullSimulationProcessGraph(Task leafTask)
         {
@@ -32,21 +33,19 @@ namespace Melmedex.Study.Tasks.Logic.Queries
 
         private static void AddUpstreamFirst(Task task, List<DataReference> graph, HashSet<DataReference> visited)
         {
-            if (!visited.Add(task.GetDataReference()))
+            var taskGroup = TaskGroupQueryLogic.GetTaskGroupForTask(task);
+            var reference = taskGroup?.GetDataReference() ?? task.GetDataReference();
+            if (!visited.Add(reference))
             {
                 return;
             }
 
-            foreach (var predecessor in task.Predecessors)
+            foreach (var predecessor in (taskGroup?.GetTasks() ?? new[] { task }).SelectMany(member => member.Predecessors))
             {
                 AddUpstreamFirst(predecessor.Bind<Task>(), graph, visited);
             }
 
-            var reference = TaskGroupQueryLogic.GetTaskGroupForTask(task)?.GetDataReference() ?? task.GetDataReference();
-            if (!graph.Contains(reference))
-            {
-                graph.Add(reference);
-            }
+            graph.Add(reference);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Melmedex.Study.Tasks.Logic
 
             TaskCacheClient.Instance.AddToCache(anchor, task);
 
-            DataContainerHelper.ClearASimDataContainerDataGroups(anchor.Container, task);
+            DataContainerHelper.ClearASimDataContainerDataGroups(anchor?.Container, task);
 
             return task;
         }

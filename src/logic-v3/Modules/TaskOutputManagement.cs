@@ -50,9 +50,12 @@ namespace Melmedex.Study.Tasks.Logic
                 }
             }
 
-            foreach (var associatedOutput in associatedOutputObjects)
+            using (taskOutput.Container.ContainerReference.TakeWriteLockIfNecessary())
             {
-                taskOutput.OutputObjects.Remove(associatedOutput);
+                foreach (var associatedOutput in associatedOutputObjects)
+                {
+                    taskOutput.OutputObjects.Remove(associatedOutput);
+                }
             }
         }
 
