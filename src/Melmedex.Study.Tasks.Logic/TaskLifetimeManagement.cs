@@ -113,14 +113,14 @@ namespace Melmedex.Study.Tasks.Logic
                 //The duplication of the object triggers a time stamping of new Task with the marked as duplicated behavior.
                 //However, we want to the new task upon creation to not be marked as duplicated.
                 //Thus, those two actions need to be broken apart.
-                using (((DataObject)sourceTask).Container.ContainerReference.TakeWriteLockIfNecessary())
+                using (sourceTask.Container.ContainerReference.TakeWriteLockIfNecessary())
                 {
                     targetTask = CreateTask(
                         containerForDuplicateTask,
                         duplicatedAnchor.GetDataReference(),
                         sourceTask.PropertyTypes,
                         sourceTask.TaskType);
-                    DuplicateDisplayText(((DataObject)sourceTask).DisplayText, targetTask);
+                    DuplicateDisplayText(sourceTask.DisplayText, targetTask);
 
                     // !!! do not add code to this using block, put it after !!!
                     foreach (var predecessor in sourceTask.Predecessors)
@@ -149,12 +149,11 @@ namespace Melmedex.Study.Tasks.Logic
         /// <param name="targetTask">The target task.</param>
         public static void DuplicateDisplayText(string sourceDisplayText, Task targetTask)
         {
-            string displayText = sourceDisplayText;
-            var regex = new Regex(ObjectDuplicator.GetDuplicateNumericRegex(displayText));
+            var regex = new Regex(ObjectDuplicator.GetDuplicateNumericRegex(sourceDisplayText));
             int maxId = 0;
 
             //Find the maximum duplicate numeral (if the format is My_Duplicate_#) at the end of the display text
-            foreach (var taskReference in ProjectQueryLogic.GetAllTaskReferencesInProject(((DataObject)targetTask).Container.WriteContext))
+            foreach (var taskReference in ProjectQueryLogic.GetAllTaskReferencesInProject(targetTask.Container.WriteContext))
             {
                 Task currentTask;
                 using (taskReference.Container.TakeReadLockIfNecessary())
@@ -184,7 +183,7 @@ namespace Melmedex.Study.Tasks.Logic
             maxId += 1;
 
             //Set the display text of the target task
-            ((DataObject)targetTask).DisplayText = ObjectDuplicator.FormatDisplayText(sourceDisplayText, maxId);
+            targetTask.DisplayText = ObjectDuplicator.FormatDisplayText(sourceDisplayText, maxId);
         }
     }
 }
