@@ -40,7 +40,7 @@ physicsSolution.Add(TaskContainerHelper.GetTaskForContainer(results));
 Connect(geometry, physics);
 Connect(physics, results);
 
-// The library's jobs.
+// Filter the geometry's consumers, update each task and write the task-level report.
 var geometryTask = TaskContainerHelper.GetTaskForContainer(geometry).GetDataReference();
 Console.WriteLine("Downstream consumers allowed for the geometry: " + string.Join(", ",
     TaskProjectSchematicHelper.FilterPossibleNewDownstreamConsumers(geometryTask, TaskProjectSchematicHelper.GetEnabledTaskIdentifiers())));

@@ -156,10 +156,10 @@ namespace Melmedex.Study.Tasks.Logic
                 return;
             }
 
-            string pathToXmlReport = report.GenerateReportXml();
+            string reportXml = report.GenerateReportXml();
             try
             {
-                File.WriteAllText(filePath, pathToXmlReport, System.Text.Encoding.Unicode);
+                File.WriteAllText(filePath, reportXml, System.Text.Encoding.Unicode);
             }
             catch (Exception exception)
             {

@@ -131,11 +131,11 @@ namespace Melmedex.Study.Tasks.Logic
 
         private static UserObject CreateTaskAnchorObject(TaskMetadata taskMetadata)
         {
-            var tempContainer = DataContainerHelper.GetASimDataContainer();
+            var asimDataContainer = DataContainerHelper.GetASimDataContainer();
             UserObject anchor;
-            using (tempContainer.ContainerReference.TakeWriteLockIfNecessary())
+            using (asimDataContainer.ContainerReference.TakeWriteLockIfNecessary())
             {
-                anchor = CreationFactory.CreateEntity(taskMetadata.AnchorObjectType, tempContainer.Database.Simulation);
+                anchor = CreationFactory.CreateEntity(taskMetadata.AnchorObjectType, asimDataContainer.Database.Simulation);
             }
 
             PerformPostAnchorObjectCreationSteps(taskMetadata, anchor);

@@ -117,7 +117,7 @@ namespace Melmedex.Study.Tasks.Logic.Tests
         public void WriteTaskLevelReportWritesTheXml()
         {
             var report = _generator.GetTaskLevelReport();
-            var path = Path.Combine(_study.Project.Directory, "report.xml");
+            var path = Path.Combine(_study.Project.Directory, ReportGenerator.ReportFileName);
             Directory.CreateDirectory(_study.Project.Directory);
 
             _generator.WriteTaskLevelReport(path, report);
@@ -125,7 +125,7 @@ namespace Melmedex.Study.Tasks.Logic.Tests
 
             Assert.Equal(report.GenerateReportXml(), File.ReadAllText(path));
             var failure = Assert.Throws<UserReadableFailureException>(
-                () => _generator.WriteTaskLevelReport(Path.Combine(path, "report.xml"), report));
+                () => _generator.WriteTaskLevelReport(Path.Combine(path, ReportGenerator.ReportFileName), report));
             Assert.StartsWith("An error occurred while writing the project report: ", failure.Message);
         }
 
